@@ -4,19 +4,6 @@ using System.IO;
 
 namespace DiskSnap
 {
-    // Einlesen von beliebigen Stellen:
-    internal interface IRandomSource : IDisposable
-    {
-        long Length
-        {
-            get;
-        }
-        /// <summary>
-        /// Implementations either fill all count bytes or throw EndOfStreamException.
-        /// </summary>
-        void Read(long pos, byte[] buf, int off, int count);
-    }
-
     // Lokales Image aus einer oder mehreren (Split-)Dateien.
     internal sealed class FileRandomSource : IRandomSource
     {

@@ -71,7 +71,7 @@ class NtfsVolume : IFileSystem {
         if (bmp.NonResident) {
             var runs = new List<long[]>(bmp.Runs);
             runs.Sort((a, b) => a[0].CompareTo(b[0]));
-            RunCopier.Copy(read, v.ClusterSize, runs, bmp.Size, bmp.Size, ms);
+            RunCopier.Copy(read, v.ClusterSize, runs, bmp.Size, bmp.Size, ms, null, null);
         } else {  // resident
             ms.Write(bmp.Resident!, 0, bmp.Resident!.Length);
         }
