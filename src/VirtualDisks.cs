@@ -129,7 +129,7 @@ static class VirtualDisks
         return d;
     }
 
-    private static string GptTypeName(Guid t, string name)
+    internal static string GptTypeName(Guid t, string name)
     {
         var known = new System.Collections.Generic.Dictionary<Guid, string>
         {

@@ -454,12 +454,12 @@ namespace DiskSnap
     {
         public StoredImage Image;
         public DateTime Time;
-        public int Kind;            // 0 = Vollsicherung, 1 = inkrementell, 2 = differentiell
+        public int Kind;            // 1 = Vollsicherung, 2 = differentiell, 3 = inkrementell
         public int Chain;           // Kettennummer
         /// <summary>
-        /// Any Kind other than 1 or 2 is shown as a full backup.
+        /// Any Kind other than 1 or 2 is shown as an incremental backup.
         /// </summary>
-        public string KindName { get { return Kind == 1 ? "Inkrementell" : (Kind == 2 ? "Differentiell" : "Vollsicherung"); } }
+        public string KindName { get { return Kind == 1 ? "Vollsicherung" : (Kind == 2 ? "Differentiell" : "Inkrementell"); } }
         public string Vm = "";
     }
 }
