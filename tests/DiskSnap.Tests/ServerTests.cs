@@ -91,6 +91,10 @@ public class ServerTests
     {
         using var s = new ServerProcess();
         Assert.NotNull(s.SetupCode);
+        var page = s.Get("");
+        Assert.Equal("text/html", page.Content.Headers.ContentType.MediaType);
+        Assert.Contains("app.js", page.Content.ReadAsStringAsync().Result);
+        Assert.Equal("text/javascript", s.Get("app.js").Content.Headers.ContentType.MediaType);
         Assert.True(File.Exists(Path.Combine(s.Config, "einrichtungscode.txt")));
         Assert.False((bool)s.Ok(s.Get("api/anmeldung"))["eingerichtet"]);
         Assert.Contains("Einrichtungscode stimmt nicht", ServerProcess.Error(s.Post("api/einrichten", new { code = "falsch", kennwort = "geheim123" }), HttpStatusCode.Forbidden));
