@@ -31,10 +31,9 @@ namespace DiskSnap
 
         public bool Stat(string path, out Native2.FindData f)
         {
-            FileSystemInfo i = new FileInfo(path);
-            if (!i.Exists && (i.Attributes & FileAttributes.ReparsePoint) == 0) i = new DirectoryInfo(path);
+            FileSystemInfo i = Directory.Exists(path) ? new DirectoryInfo(path) : new FileInfo(path);
             f = default;
-            if (!i.Exists && (i.Attributes & FileAttributes.ReparsePoint) == 0) return false;
+            if (!i.Exists && i.LinkTarget == null) return false;
             f = Convert(i);
             return true;
         }

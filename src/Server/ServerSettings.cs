@@ -43,6 +43,7 @@ internal static class Secrets
 {
     const string Prefix = "ds1:";
     const int Time = 2, MemoryKiB = 19 * 1024, Lanes = 1;
+    static readonly object keyLock = new object();
 
     public static string HashPassword(string password)
     {
@@ -63,7 +64,7 @@ internal static class Secrets
     static byte[] Key()
     {
         string path = Path.Combine(Util.ConfigDir, "schluessel.bin");
-        lock (Prefix)
+        lock (keyLock)
         {
             if (File.Exists(path)) return File.ReadAllBytes(path);
             Directory.CreateDirectory(Util.ConfigDir);

@@ -87,7 +87,11 @@ public class EngineTests : IDisposable
         Write("gross.bin", Random(8 << 20, 1));
         Write("sub/b.txt", Encoding.UTF8.GetBytes("bleibt\n"));
         Write("weg.txt", Encoding.UTF8.GetBytes("wird gelöscht\n"));
+        FileSystemTests.Run("mkfifo", Path.Combine(Src, "rohr"));          // would block a reader: left out
+        File.CreateSymbolicLink(Path.Combine(Src, "verweis"), "/etc");    // a link to a folder is not followed
         var full = Backup("2026-01-01_100000_voll.dsnap", 1);
+        File.Delete(Path.Combine(Src, "rohr"));
+        File.Delete(Path.Combine(Src, "verweis"));
         var atFull = Expected();
         AssertSame(atFull, Contents(full.ImagePath));
         Assert.Equal(1, full.Result.Kind);
