@@ -159,7 +159,7 @@ internal sealed class Engine
             };
             h.BaseId = h.ImageId;
             h.Meta = (disk != null ? ImageHeader.BuildMeta(disk, o.Comment)
-                : "computer=" + Clean(Util.MachineName) + "\n" + (string.IsNullOrEmpty(o.Comment) ? "" : "comment=" + Clean(o.Comment) + "\n"))
+                : "computer=" + ImageHeader.Clean(Util.MachineName) + "\n" + (string.IsNullOrEmpty(o.Comment) ? "" : "comment=" + ImageHeader.Clean(o.Comment) + "\n"))
                 + (o.ExtraMeta ?? "");
             byte[] parentHashes = null;
             if (o.Kind > 1)
@@ -274,8 +274,6 @@ internal sealed class Engine
             foreach (var k in keep) try { k.Dispose(); } catch { }
         }
     }
-
-    static string Clean(string s) => (s ?? "").Replace("|", "/").Replace("\n", " ").Replace("\r", " ");
 
     static long WriteSection(IImageWriter w, string magic, long count, byte[] body)
     {

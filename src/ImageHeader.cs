@@ -225,7 +225,7 @@ namespace DiskSnap
             return sb.ToString();
         }
 
-        private static string Clean(string s) { return (s ?? "").Replace("|", "/").Replace("\n", " ").Replace("\r", " "); }
+        internal static string Clean(string s) { return (s ?? "").Replace("|", "/").Replace("\n", " ").Replace("\r", " "); }
 
         /// <summary>
         /// Returns the first matching line, or "" when the key is missing.
