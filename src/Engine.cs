@@ -203,9 +203,13 @@ internal sealed class Engine
                     read(i * BlockSize, buf, 0, len);
                     readBytes += len;
                     crc = Crc32.Compute(buf, 0, len);
-                    byte[] hash = SHA256.HashData(buf.AsSpan(0, len));
-                    bool same = parentHashes != null && hash.AsSpan(0, 16).SequenceEqual(parentHashes.AsSpan((int)(i * 16), 16));
-                    if (hashes != null) Buffer.BlockCopy(hash, 0, hashes, (int)(i * 16), 16);
+                    bool same = false;
+                    if (hashes != null)                       // nur Ketten tragen Blockprüfsummen
+                    {
+                        var slot = hashes.AsSpan((int)(i * 16), 16);
+                        SHA256.HashData(buf.AsSpan(0, len)).AsSpan(0, 16).CopyTo(slot);
+                        same = parentHashes != null && slot.SequenceEqual(parentHashes.AsSpan((int)(i * 16), 16));
+                    }
                     if (VirtualDisks.IsZero(buf, 0, len)) type = 1;
                     else if (same) type = 4;
                     else
