@@ -33,7 +33,7 @@ internal sealed class PartitionInfo
 /// <summary>Das eingehängte Volume einer Partition (Windows).</summary>
 internal sealed class VolumeInfo
 {
-    public string Letter = "", Label = "", FileSystem = "";
+    public string Letter = "", Label = "";
     public long TotalBytes, FreeBytes;
 }
 

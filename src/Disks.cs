@@ -32,10 +32,25 @@ internal static class Disks
             if (d.Model.Length == 0) d.Model = "Platte " + n;
             try { d.Partitions = PartitionTable.Parse(Engine.DeviceReader(h, d.SectorSize), d.Size, d.SectorSize, out d.Style); }
             catch { d.Style = "?"; }
+            foreach (var (vol, start, _) in VolumesOn(n))
+                if (d.Partitions.Find(p => p.Offset == start) is PartitionInfo part) part.Volume = Volume(vol);
             list.Add(d);
         }
         list.AddRange(Imsm.Discover(list));
         return list;
+    }
+
+    /// <summary>Laufwerksbuchstabe, Bezeichnung, Größe und freier Platz eines eingehängten Volumes (\\?\Volume{…}\).</summary>
+    static VolumeInfo Volume(string vol)
+    {
+        var v = new VolumeInfo();
+        var paths = new char[1024];
+        if (Native.GetVolumePathNamesForVolumeName(vol, paths, paths.Length, out _))
+            v.Letter = Array.Find(new string(paths).Split('\0'), p => p.Length == 3 && p[1] == ':')?.Substring(0, 2) ?? "";
+        var label = new StringBuilder(261);
+        if (Native.GetVolumeInformation(vol, label, label.Capacity, out _, out _, out _, null, 0)) v.Label = label.ToString();
+        if (Native.GetDiskFreeSpaceEx(vol, out _, out ulong total, out ulong free)) { v.TotalBytes = (long)total; v.FreeBytes = (long)free; }
+        return v;
     }
 
     static string Text(byte[] b, int at)

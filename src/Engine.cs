@@ -330,9 +330,9 @@ internal sealed class Engine
     /// </summary>
     ReadFn DiskReader(DiskInfo disk, bool vss, List<IDisposable> keep)
     {
-        var h = Native.Open(disk.Path, false);
-        keep.Add(h);
-        ReadFn direct = DeviceReader(h, disk.SectorSize);
+        ReadFn direct;
+        if (disk.Raid != null) { var raid = disk.Raid.Open(false); keep.Add(raid); direct = raid.Read; }     // Intel-RAID: über die Mitglieder
+        else { var h = Native.Open(disk.Path, false); keep.Add(h); direct = DeviceReader(h, disk.SectorSize); }
         if (!vss) return direct;
         var areas = new List<(long Start, long Length, ReadFn Read)>();
         foreach (var (volume, start, length) in Disks.VolumesOn(disk.Number))
