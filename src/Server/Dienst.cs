@@ -141,7 +141,9 @@ internal sealed class Lauf
         Kind = kind; Title = title; JobId = jobId;
         Id = Start.ToString("yyyyMMddHHmmss") + "-" + Interlocked.Increment(ref counter);
         Directory.CreateDirectory(Dienst.LogDir);
-        LogFile = Path.Combine(Dienst.LogDir, Start.ToString("yyyy-MM-dd_HHmmss") + "_" + FileSystems.SafeName(title) + ".txt");
+        string stem = Path.Combine(Dienst.LogDir, Start.ToString("yyyy-MM-dd_HHmmss") + "_" + FileSystems.SafeName(title));
+        LogFile = stem + ".txt";
+        for (int n = 2; File.Exists(LogFile); n++) LogFile = stem + "_" + n + ".txt";    // eigene Datei je Vorgang
         E.Logged += Add;
     }
 

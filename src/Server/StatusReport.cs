@@ -25,6 +25,7 @@ internal sealed class StatusReport
         foreach (var j in schedules)
         {
             if (j.LastSuccess > r.LastSuccess) r.LastSuccess = j.LastSuccess;
+            j.ApplyTarget();
             r.Jobs.Add(new JobStatus
             {
                 Name = j.Name, Kind = j.MethodName, Source = j.IsFiles ? j.Folders.Replace("|", ", ") : j.DiskTitle, Target = j.TargetText,

@@ -166,6 +166,11 @@ public class ServerTests
         string log = s.Ok(s.Get("api/protokolle"))[0]["name"].ToString();
         Assert.Contains(pro, s.Get("api/protokoll?datei=" + log).Content.ReadAsStringAsync().Result);
         Assert.Equal(HttpStatusCode.NotFound, s.Get("api/protokoll?datei=fehlt.txt").StatusCode);
+        var starts = new List<string> { done["lauf"]["start"].ToString() };
+        while (starts.Distinct().Count() == starts.Count && starts.Count < 20)        // until two runs start in one second
+            starts.Add(s.WaitForRun(s.Ok(s.Post("api/zeitplan/starten", new { id }))["lauf"].ToString())["lauf"]["start"].ToString());
+        Assert.True(starts.Distinct().Count() < starts.Count);
+        Assert.Equal(starts.Count, s.Ok(s.Get("api/protokolle")).AsArray().Count);
 
         s.Ok(s.Post("api/zeitplan/loeschen", new { id }));
         s.Ok(s.Post("api/speicherort/loeschen", new { id = target }));
@@ -264,6 +269,7 @@ public class ServerTests
         Assert.Equal("NAS-Keller", s.Ok(s.Get("api/einstellungen"))["computer"].ToString());
 
         string target = s.Ok(s.Post("api/speicherort", new { name = "NAS", ordner = folder }))["id"].ToString();
+        s.Ok(s.Post("api/zeitplan", new { name = "Daten", quellen = new[] { s.Dir }, speicherort = target }));
         s.Ok(s.Post("api/uebersicht/einstellungen", new { speicherort = target, melden = true }));
         var overview = s.Ok(s.Get("api/uebersicht"));
         Assert.Equal(target, overview["speicherort"].ToString());
@@ -274,6 +280,7 @@ public class ServerTests
         var unreadable = new List<string>();
         var report = Server.StatusReport.ReadAll(new SavedTarget { Folder = folder }, unreadable).Single();
         Assert.Equal("NAS-Keller", report.Pc);
+        Assert.Equal(folder, report.Jobs.Single().Target);
         Assert.Equal(new[] { "kaputt.json" }, unreadable);
         Assert.Equal(0, report.State(DateTime.Now, out _));
         Assert.Equal(1, report.State(DateTime.Now.AddDays(3), out string note));
