@@ -290,5 +290,6 @@ public class ServerTests
             + Convert.ToBase64String(new byte[64]) + "\n";
         Assert.Equal("Die Lizenzdatei ist ungültig oder wurde verändert.", ServerProcess.Error(s.Post("api/lizenz", licence), HttpStatusCode.BadRequest));
         Assert.False((bool)s.Ok(s.Get("api/einstellungen"))["lizenz"]["licensed"]);
+        Assert.InRange(License.BuildDate, DateTime.Now.AddDays(-1), DateTime.Now);      // the update period is checked against the real build time
     }
 }
