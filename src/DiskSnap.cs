@@ -245,7 +245,7 @@ internal class FsEntry
       if(IsDir)return null;
       if(Encrypted)return "EFS-verschlüsselt";
       if(ReparseTag==0x80000017)return "von Windows komprimiert (CompactOS/WOF)";
-      if(ReparseTag==0x8000001B||ReparseTag==0x9000001A)return "Cloud-Platzhalter (OneDrive)";
+      if(ReparseTag==0x9000001A)return "Cloud-Platzhalter (OneDrive)";
       return null;
     }
   }

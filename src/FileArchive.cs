@@ -277,9 +277,10 @@ namespace DiskSnap
     {
         public string Normalize(string raw)
         {
-            // Trailing backslashes are removed, and a bare drive "C:" gets its root backslash
-            // back.
-            string p = Path.GetFullPath(raw.Trim()).TrimEnd('\\');
+            // A bare drive "C:" means its root, not its current folder. Trailing backslashes are
+            // removed, and the root gets its backslash back.
+            string r = raw.Trim();
+            string p = Path.GetFullPath(r.Length == 2 && r[1] == ':' ? r + "\\" : r).TrimEnd('\\');
             return p.Length == 2 && p[1] == ':' ? p + "\\" : p;
         }
 

@@ -39,8 +39,8 @@ static class HyperV
 
     // --- PowerShell ---
 
-    // Zeichenkette als PowerShell-Literal in einfachen Anführungszeichen
-    public static string Q(string s) => "'" + (s ?? "").Replace("'", "''") + "'";
+    // Zeichenkette als PowerShell-Literal in einfachen Anführungszeichen; PowerShell nimmt auch ‘ ’ ‚ ‛ als solche
+    public static string Q(string s) => "'" + System.Text.RegularExpressions.Regex.Replace(s ?? "", "['‘’‚‛]", "$0$0") + "'";
 
     public static int Ps(string script, out string output)
     {
@@ -98,7 +98,8 @@ static class HyperV
         public string Path = ""; public bool Start;
     }
 
-    // Generation 2: Platten am SCSI-Controller, Generation 1: am IDE-Controller (zwei je Controller); die erste ist die Startplatte
+    // Generation 2: Platten am SCSI-Controller, Generation 1: die ersten zwei am IDE-Controller 0 (an IDE 1 hängt das
+    // DVD-Laufwerk), weitere am SCSI-Controller 0 (angelegt, wenn er fehlt); die erste ist die Startplatte
     public static string CreateScript(VmSettings s, List<string> disks)
     {
         var c = new StringBuilder();
@@ -116,7 +117,8 @@ static class HyperV
         for (int i = 0; i < disks.Count; i++)
         {
             if (s.Generation == 2) c.Append("Add-VMHardDiskDrive -VM $vm -ControllerType SCSI -ControllerNumber 0 -ControllerLocation ").Append(i);
-            else c.Append("Add-VMHardDiskDrive -VM $vm -ControllerType IDE -ControllerNumber ").Append(i / 2).Append(" -ControllerLocation ").Append(i % 2);
+            else if (i < 2) c.Append("Add-VMHardDiskDrive -VM $vm -ControllerType IDE -ControllerNumber 0 -ControllerLocation ").Append(i);
+            else c.Append(i == 2 ? "if (-not (Get-VMScsiController -VM $vm)) { Add-VMScsiController -VM $vm }\n" : "").Append("Add-VMHardDiskDrive -VM $vm -ControllerType SCSI -ControllerNumber 0 -ControllerLocation ").Append(i - 2);
             c.Append(" -Path ").Append(Q(disks[i])).Append('\n');
         }
         if (s.Generation == 2)
@@ -357,9 +359,10 @@ foreach ($v in Get-VM) {
                 // that is why VSS is off.
                 using var disk = VirtualDisks.Open(d.Path); // VHD/VHDX-Datei der VM
                 var o = new BackupOptions { Source = disk, SourceTitle = "Hyper-V " + vm.Name + " – Platte " + (i + 1) + " (" + Path.GetFileName(d.Path) + ")", ImagePath = img, UseVss = false, VerifyAfter = verify, Comment = "Hyper-V-VM " + vm.Name, Kind = kind, ImagePassword = password };
-                // The parent image is taken from the same disk index. SameDisks has just confirmed
-                // that both VMs have the same number of disks in the same controller order.
-                if (parent != null) o.ParentPath = ImageStore.Sibling(img, parent.Images[i]);
+                // The parent image is taken from the same disk index, next to the parent's description.
+                // SameDisks has just confirmed that both VMs have the same number of disks in the same
+                // controller order.
+                if (parent != null) o.ParentPath = ImageStore.Sibling(parentManifest, parent.Images[i]);
                 e.Backup(o);
                 m.Images.Add(imgName);
             }
@@ -445,8 +448,8 @@ foreach ($v in Get-VM) {
             // together, and Restore builds disks from Images in the same order.
             var d = vm.Disks[i];
             // "-le" means controllers are added until the count exceeds the number. For example,
-            // ControllerNumber 2 needs three controllers (0, 1, 2).
-            if (d.ControllerType == "SCSI" && d.ControllerNumber > 0) c.Append("while ((Get-VMScsiController -VM $vm).Count -le ").Append(d.ControllerNumber).Append(") { Add-VMScsiController -VM $vm }\n");
+            // ControllerNumber 2 needs three controllers (0, 1, 2); even controller 0 is added when the new VM has none.
+            if (d.ControllerType == "SCSI") c.Append("while ((Get-VMScsiController -VM $vm).Count -le ").Append(d.ControllerNumber).Append(") { Add-VMScsiController -VM $vm }\n");
             // Any controller type other than "IDE" is attached as SCSI.
             c.Append("Add-VMHardDiskDrive -VM $vm -ControllerType ").Append(d.ControllerType == "IDE" ? "IDE" : "SCSI")
               .Append(" -ControllerNumber ").Append(d.ControllerNumber).Append(" -ControllerLocation ").Append(d.ControllerLocation).Append(" -Path ").Append(Q(disks[i])).Append('\n');

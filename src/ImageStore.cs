@@ -258,7 +258,7 @@ namespace DiskSnap
             }
             else
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
                 File.WriteAllBytes(path, b);
             }
         }

@@ -131,9 +131,10 @@ internal static class JobRunner
             UseVss = j.Vss, VerifyAfter = j.Verify, Comment = "Zeitplan " + j.Name };
         if (j.Encrypt) opt.ImagePassword = j.Password;
         opt.Kind = kind;
-        if (parent != null) { opt.ParentPath = parent.Image.Path; UnlockChain(j, opt.ParentPath); }
+        if (parent != null) opt.ParentPath = parent.Image.Path;
         try
         {
+            if (parent != null) UnlockChain(j, opt.ParentPath);
             e.Backup(opt);
         }
         catch (InvalidDataException ex) when (kind != 1 && ex.Message.Contains("Vollsicherung ist nötig"))

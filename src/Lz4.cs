@@ -161,7 +161,7 @@ static class Lz4
                 if (literals == 15)
                 {
                     int v;
-                    do { if (ip >= iend) throw new InvalidDataException(); v = s[ip++]; literals += v; } while (v == 255);
+                    do { if (ip >= iend || literals > oend) throw new InvalidDataException(); v = s[ip++]; literals += v; } while (v == 255);
                 }
                 if (literals > oend - op || literals > iend - ip) throw new InvalidDataException();
                 Buffer.MemoryCopy(s + ip, o + op, oend - op, literals);
@@ -176,7 +176,7 @@ static class Lz4
                 if (mlen == 15)
                 {
                     int v;
-                    do { if (ip >= iend) throw new InvalidDataException(); v = s[ip++]; mlen += v; } while (v == 255);
+                    do { if (ip >= iend || mlen > oend) throw new InvalidDataException(); v = s[ip++]; mlen += v; } while (v == 255);
                 }
                 mlen += MinMatch;
                 // Rejects offset 0, matches reaching before the output start, and output beyond

@@ -52,8 +52,8 @@ internal static class Native2
         if (h == Invalid)
         {
             int err = Marshal.GetLastWin32Error();
-            const int ERROR_FILE_NOT_FOUND = 2, ERROR_NO_MORE_FILES = 18;
-            if (err == ERROR_FILE_NOT_FOUND || err == ERROR_NO_MORE_FILES) return res;
+            const int ERROR_FILE_NOT_FOUND = 2, ERROR_PATH_NOT_FOUND = 3, ERROR_NO_MORE_FILES = 18;
+            if (err == ERROR_FILE_NOT_FOUND || err == ERROR_PATH_NOT_FOUND || err == ERROR_NO_MORE_FILES) return res;
             throw new System.ComponentModel.Win32Exception(err);
         }
         try

@@ -208,15 +208,17 @@ sealed class RaidDevice : IDisposable
             Buffer.BlockCopy(buf, done, rowBuf, (int)within, seg);          // Neues einmischen
             Array.Clear(par, 0, par.Length);
             long baseStripeIdx = rowIdx * (N - 1);
+            // An absent member is skipped: a data strip lives on in the parity (Reconstruct), and
+            // without the parity member the data strips alone are the row.
             for (int k = 0; k < N - 1; k++)
             {
                 int m = DataMember(baseStripeIdx + k, rowIdx);
-                WriteMember(m, rowRoff, rowBuf, (int)(k * stripBytes), (int)stripBytes);
+                if (handles![m] != null) WriteMember(m, rowRoff, rowBuf, (int)(k * stripBytes), (int)stripBytes);
                 for (int i = 0; i < stripBytes; i++) par[i] ^= rowBuf[k * stripBytes + i];
             }
             // Parity is written after the data strips of the row and is recomputed entirely from
             // the merged row.
-            WriteMember(ParityMember(rowIdx), rowRoff, par, 0, (int)stripBytes);
+            if (handles![ParityMember(rowIdx)] != null) WriteMember(ParityMember(rowIdx), rowRoff, par, 0, (int)stripBytes);
             off += seg; done += seg; count -= seg;
         }
     }

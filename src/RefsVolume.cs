@@ -165,7 +165,7 @@ namespace DiskSnap
             // two. For a power of two, cpc & (cpc - 1) is zero.
             if (cpc <= 0 || (cpc & (cpc - 1)) != 0) throw new InvalidDataException("ReFS: Container-Tabelle unplausibel.");
             shift = 0;
-            while ((1L << shift) <= cpc) shift++;
+            while ((1L << shift) < cpc) shift++;
 
             if (status != null) status("Lese ReFS-Objekttabelle …");
             Rows(Page(sl[0], true), 0x50, true, delegate(byte[] b, int r, int ko, int kl, int vo, int vl)
@@ -371,9 +371,9 @@ namespace DiskSnap
             for (int off = first; off + 4 <= used && h + off + 4 <= b.Length; off += 4)
             {
                 int r = h + U16(b, h + off);
+                int vo = r + U16(b, r + 10);
                 if (level > 0)
                 {
-                    int vo = r + U16(b, r + 10);
                     if (U16(b, r + 12) < 32 || vo + 32 > b.Length) continue;
                     byte[] page = Page(Slots(b, vo), true);
                     PageExtents(page, ext, depth + 1);
@@ -381,8 +381,8 @@ namespace DiskSnap
                 else
                 {
                     // AddExtent reads up to x + 24.
-                    if (r + 24 > b.Length) continue;
-                    AddExtent(b, r, ext);
+                    if (vo + 24 > b.Length) continue;
+                    AddExtent(b, vo, ext);
                 }
             }
         }

@@ -231,7 +231,7 @@ internal class VhdxSource : IDiskSource
         int done = 0;
         while (done < n)
         {
-            long s = first + done / sector;
+            long s = first + (within % sector + done) / sector;
             bool present = (Raw(bitmapOffset + s / 8, 1)[0] & (1 << (int)(s % 8))) != 0;
             int len = Math.Min(n - done, sector - (within + done) % sector);
             if (present) ReadFile(fileOff + within + done, buf, off + done, len);

@@ -382,6 +382,9 @@ namespace DiskSnap
             List<BackupJob> jobs = new List<BackupJob>();
             if (!File.Exists(FilePath)) return jobs;
             BackupJob cur = null;
+            // A value that cannot be decrypted marks its job as failed after all lines are read, so
+            // the saved result lines do not hide it.
+            var failed = new List<KeyValuePair<BackupJob, string>>();
             foreach (string raw in File.ReadAllLines(FilePath, Encoding.UTF8))
             {
                 string line = raw.Trim();
@@ -444,8 +447,9 @@ namespace DiskSnap
                         case "QuotaGeprueft": cur.QuotaChecked = PD(val); break;
                     }
                 }
-                catch (InvalidDataException ex) { cur.LastResult = ex.Message; cur.LastOk = false; }
+                catch (InvalidDataException ex) { failed.Add(new KeyValuePair<BackupJob, string>(cur, ex.Message)); }
             }
+            foreach (var f in failed) { f.Key.LastResult = f.Value; f.Key.LastOk = false; }
             return jobs;
         }
     }

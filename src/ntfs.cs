@@ -153,17 +153,21 @@ class NtfsVolume : IFileSystem {
         var all = new FsEntry?[total];
         var buf = new byte[1024 * 1024];
         long done = 0;
+        // A record split between two fragments: its first part stays at the start of buf.
+        int carry = 0;
         mft.Runs.Sort((a, b) => a[0].CompareTo(b[0]));
         foreach (var run in mft.Runs) {
             var runBytes = run[2] * ClusterSize;
             for (long o = 0; o < runBytes && done < total;) {
                 if (cancelled != null && cancelled()) throw new OperationCanceledException();
-                var n = (int)Math.Min(buf.Length, runBytes - o);
-                n -= n % RecordSize;
-                if (run[1] < 0) Array.Clear(buf, 0, n);
-                else read(run[1] * ClusterSize + o, buf, 0, n);
-                for (var p = 0; p + RecordSize <= n && done < total; p += RecordSize, done++) ParseRecord(buf, p, done, all);
+                var n = (int)Math.Min(buf.Length - carry, runBytes - o);
+                if (run[1] < 0) Array.Clear(buf, carry, n);
+                else read(run[1] * ClusterSize + o, buf, carry, n);
                 o += n;
+                n += carry;
+                carry = n % RecordSize;
+                for (var p = 0; p + RecordSize <= n && done < total; p += RecordSize, done++) ParseRecord(buf, p, done, all);
+                Buffer.BlockCopy(buf, n - carry, buf, 0, carry);
                 status?.Invoke($"Lese Dateiverzeichnis … {done * 100 / Math.Max(1, total)} %");
             }
         }

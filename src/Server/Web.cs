@@ -703,7 +703,7 @@ internal static class Web
         res.SendChunked = true;
         // Busy counts work in progress on this view and is lowered in finally even if the transfer
         // fails.
-        view.Busy++;
+        Interlocked.Increment(ref view.Busy);
         try
         {
             if (e.IsDir)
@@ -720,7 +720,7 @@ internal static class Web
                 view.Fs(vol).CopyFile(e, res.OutputStream, null, () => false);
             }
         }
-        finally { view.Busy--; }
+        finally { Interlocked.Decrement(ref view.Busy); }
     }
 
     /// <summary>Der Dateiname im Kopf – ASCII für den einfachen Dateinamen, die volle UTF-8-Schreibweise daneben.</summary>
@@ -755,7 +755,7 @@ internal static class Web
         // Busy is raised before the run starts. The end callback lowers it when the run finishes,
         // and the catch below lowers it if StartLauf itself throws, so the count stays balanced
         // either way.
-        view.Busy++;
+        Interlocked.Increment(ref view.Busy);
         string what = (all ? "alles" : items.Count == 1 ? "„" + Shown(items[0].Name) + "“" : items.Count + " Einträge") + " aus " + view.Title;
         try
         {
@@ -768,9 +768,9 @@ internal static class Web
                         view.CopyTo(vol, items, target, overwrite, en);
                     return "Wiederhergestellt: " + what + ".";
                 },
-                delegate (Lauf l, Exception? err, bool c) { view.Busy--; });
+                delegate (Lauf l, Exception? err, bool c) { Interlocked.Decrement(ref view.Busy); });
         }
-        catch { view.Busy--; throw; }
+        catch { Interlocked.Decrement(ref view.Busy); throw; }
     }
 
     /// <summary>Der Ordnerwähler: ohne Pfad die freigegebenen Ordner (DSM), sonst die Unterordner des Pfads. Fehlt die

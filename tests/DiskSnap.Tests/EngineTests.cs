@@ -233,4 +233,15 @@ public class EngineTests : IDisposable
             Assert.Equal(File.ReadAllBytes(Path.Combine(Src, name)), ms.ToArray());
         }
     }
+
+    [Fact]
+    public void HyperVIncrementalInAnotherFolderFindsItsParent()
+    {
+        string disk = Path.Combine(dir, "vm.img");
+        File.WriteAllBytes(disk, Random(1 << 20, 6));
+        var vm = new HyperV.VmInfo { Name = "Test", State = "Off", Generation = 2, Disks = { new HyperV.VmDisk { ControllerType = "SCSI", Path = disk } } };
+        HyperV.Backup(vm, Path.Combine(dir, "voll"), 1, null, null, false, NewEngine());
+        string manifest = Directory.GetFiles(Path.Combine(dir, "voll"), "*" + HyperV.ManifestSuffix).Single();
+        Assert.Equal(3, HyperV.Backup(vm, Path.Combine(dir, "inkr"), 3, manifest, null, false, NewEngine()).Kind);
+    }
 }

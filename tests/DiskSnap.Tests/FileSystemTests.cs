@@ -142,6 +142,27 @@ public class FileSystemTests : IDisposable
         foreach (var n in names) Run("ntfscp", $"-f {img} {Src}/{n} {n}");
         AssertFiles(img, "NTFS", names);
         AssertAnalyzeKeepsFiles(img, "NTFS", names);
+
+        // 512-byte clusters and 1 KiB records; the MFT's run is split after three clusters, inside record 1.
+        string frag = Image("ntfs512.img", 16 << 20);
+        Run("mkntfs", $"-q -F -Q -c 512 {frag}");
+        foreach (var n in names) Run("ntfscp", $"-f {frag} {Src}/{n} {n}");
+        using (var fs = File.Open(frag, FileMode.Open))
+        {
+            var b = new byte[1024];
+            fs.ReadExactly(b, 0, 512);
+            long rec0 = BitConverter.ToInt64(b, 48) * 512;
+            fs.Position = rec0;
+            fs.ReadExactly(b);
+            int a = BitConverter.ToUInt16(b, 0x14);
+            while (BitConverter.ToUInt32(b, a) != 0x80) a += BitConverter.ToInt32(b, a + 4);
+            int mp = a + BitConverter.ToUInt16(b, a + 0x20);
+            Assert.Equal(new byte[] { 0x12, 0 }, new[] { b[mp], b[mp + 4] });               // one run: 2-byte length, 1-byte start
+            int length = BitConverter.ToUInt16(b, mp + 1) - 3;
+            fs.Position = rec0 + mp;
+            fs.Write(new byte[] { 0x11, 3, b[mp + 3], 0x12, (byte)length, (byte)(length >> 8), 3, 0 });
+        }
+        Assert.True(Task.Run(() => AssertFiles(frag, "NTFS", names)).Wait(TimeSpan.FromMinutes(1)));
     }
 
     [Theory]

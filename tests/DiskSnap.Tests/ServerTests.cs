@@ -171,6 +171,9 @@ public class ServerTests
             starts.Add(s.WaitForRun(s.Ok(s.Post("api/zeitplan/starten", new { id }))["lauf"].ToString())["lauf"]["start"].ToString());
         Assert.True(starts.Distinct().Count() < starts.Count);
         Assert.Equal(starts.Count, s.Ok(s.Get("api/protokolle")).AsArray().Count);
+        s.Ok(s.Post("api/zeitplan", new Dictionary<string, object>(job) { ["id"] = id, ["verschluesselt"] = true, ["passwort"] = "geheim" }));
+        File.WriteAllBytes(Path.Combine(s.Config, "schluessel.bin"), new byte[32]);     // the stored password no longer opens
+        Assert.Contains("nicht entschlüsseln", s.Ok(s.Get("api/zeitplaene"))[0]["letztesErgebnis"].ToString());
 
         s.Ok(s.Post("api/zeitplan/loeschen", new { id }));
         s.Ok(s.Post("api/speicherort/loeschen", new { id = target }));
@@ -276,6 +279,9 @@ public class ServerTests
         Assert.True((bool)overview["melden"]);
         Assert.False((bool)overview["lizenziert"]);
         s.Ok(s.Post("api/uebersicht/melden", new { }));
+        ImageStore.WriteText("ohne-ordner.json", "{}");                                  // a bare file name lands in the current folder
+        Assert.Equal("{}", File.ReadAllText("ohne-ordner.json"));
+        File.Delete("ohne-ordner.json");
         File.WriteAllText(Path.Combine(folder, "DiskSnap-Uebersicht", "kaputt.json"), "{");
         var unreadable = new List<string>();
         var report = Server.StatusReport.ReadAll(new SavedTarget { Folder = folder }, unreadable).Single();
