@@ -108,6 +108,8 @@ internal static class JobRunner
         var sw = Stopwatch.StartNew();
         // The license is checked before the VM and file branches, so it covers all job types.
         if (!License.Allows("Zeitpläne")) throw new Exception("Zeitgesteuerte Sicherungen sind eine Pro-Funktion – bitte eine Lizenz einspielen.");
+        // A stored password that could not be decrypted is empty; the backup would not be encrypted.
+        if (j.Encrypt && j.Password.Length == 0) throw new Exception("Das Passwort für die Verschlüsselung fehlt – bitte im Zeitplan neu eingeben.");
         if (j.IsVm) return RunVm(j, e, sw);
         if (j.IsFiles) return RunFiles(j, e, sw);
         var disk = FindDisk(j, Disks.EnumerateDisks());
