@@ -40,7 +40,7 @@ namespace DiskSnap
             // The UTF-8 password bytes are zeroed even when the derivation throws.
             byte[] pw = Encoding.UTF8.GetBytes(password);
             // Asks for 64 output bytes, which the constructor splits into the two keys.
-            try { return new ImageCrypto(Argon2.Hash(2, pw, h.KdfSalt, h.KdfTime,
+            try { return new ImageCrypto(Argon2.Hash(Argon2.Argon2id, pw, h.KdfSalt, h.KdfTime,
                 h.KdfMemoryKiB, h.KdfLanes, 64, null, KdfContext)); }
             finally { Array.Clear(pw, 0, pw.Length); }
         }
@@ -51,7 +51,7 @@ namespace DiskSnap
             if (String.IsNullOrEmpty(password)) throw new ArgumentException("Kein Passwort angegeben.");
             // Sets flag bit 8, which makes Encrypted true, and version 2. ToBytes raises the
             // version to 3 for chained images.
-            h.Version = 2; h.Flags |= 8;
+            h.Version = 2; h.Flags |= ImageFormat.FlagEncrypted;
             h.KdfTime = DefaultTime;
             h.KdfMemoryKiB = Util.LowMemory ? LowMemoryKiB : DefaultMemoryKiB;
             h.KdfLanes = DefaultLanes;
@@ -76,7 +76,7 @@ namespace DiskSnap
             { c.Dispose(); return null; }                      // falsches Passwort (kein Fehler)
             // Checks the untouched original header bytes 0..3672: everything up to and including
             // KeyCheck, without HeaderMac itself.
-            if (!LuksCrypto.Equal(c.Mac(h.Raw, 0, 68 + 3604), h.HeaderMac))
+            if (!LuksCrypto.Equal(c.Mac(h.Raw, 0, ImageFormat.CryptoMacOffset), h.HeaderMac))
             { c.Dispose(); throw new InvalidDataException("Der Image-Header wurde verändert oder ist beschädigt."); }
             c.ApplyMeta(h);
             return c;
@@ -101,7 +101,7 @@ namespace DiskSnap
         }
 
         // ---- Header absichern (Image beim Anlegen) -----------------------------------
-        public byte[] HeaderMacFor(byte[] header) { return Mac(header, 0, 68 + 3604); }
+        public byte[] HeaderMacFor(byte[] header) { return Mac(header, 0, ImageFormat.CryptoMacOffset); }
 
         // ---- Blockdaten: Chiffre + Authentifizierung ---------------------------------
         private const long META_NONCE = -1;

@@ -91,14 +91,14 @@ internal sealed class Engine
         if (crypto != null) { data = crypto.Open(c.Index, c.Type, c.Payload, out uint crc); c.Crc = crc; }
         switch (c.Type)
         {
-            case 0: case 1: case 4: c.Data = null; return;
-            case 2: c.Data = data; break;
-            case 3:
+            case ImageFormat.TypeSkip: case ImageFormat.TypeZero: case ImageFormat.TypeRef: c.Data = null; return;
+            case ImageFormat.TypeRaw: c.Data = data; break;
+            case ImageFormat.TypeDeflate:
                 c.Data = new byte[c.Length];
                 using (var z = new DeflateStream(new MemoryStream(data), CompressionMode.Decompress))
                     z.ReadExactly(c.Data, 0, c.Length);
                 break;
-            case 5:
+            case ImageFormat.TypeLz4:
                 c.Data = new byte[c.Length];
                 Lz4.Decompress(data, data.Length, c.Data, c.Length);
                 break;
@@ -155,7 +155,7 @@ internal sealed class Engine
             var h = new ImageHeader
             {
                 SectorSize = sectorSize, DiskSize = size, ChunkSize = BlockSize, ChunkCount = count,
-                Flags = 4 | (o.UsedOnly ? 2 : 0), Created = DateTime.Now, Kind = o.Kind, ImageId = Guid.NewGuid()
+                Flags = ImageFormat.FlagCompressed | (o.UsedOnly ? ImageFormat.FlagUsedOnly : 0), Created = DateTime.Now, Kind = o.Kind, ImageId = Guid.NewGuid()
             };
             h.BaseId = h.ImageId;
             h.Meta = (disk != null ? ImageHeader.BuildMeta(disk, o.Comment)
@@ -183,18 +183,18 @@ internal sealed class Engine
 
             w = ImageStore.Create(o.ImagePath, 0, size);
             lock (Progress) writer = w;
-            w.Write(h.ToBytes(crypto), 0, 4096);
-            long pos = 4096, dataBytes = 0, readBytes = 0;
+            w.Write(h.ToBytes(crypto), 0, ImageFormat.HeaderSize);
+            long pos = ImageFormat.HeaderSize, dataBytes = 0, readBytes = 0;
             var offsets = new long[count];
-            var hashes = h.Chained ? new byte[count * 16] : null;
+            var hashes = h.Chained ? new byte[count * ImageFormat.HashSize] : null;
             byte[] buf = new byte[BlockSize], packed = new byte[BlockSize], head = new byte[21];
-            int[] types = new int[6];
+            int[] types = new int[ImageFormat.MaxType + 1];
             VolBitmap usedBlocks = used?.ToBitmap();
             for (long i = 0; i < count; i++)
             {
                 CheckCancel();
                 int len = (int)Math.Min(BlockSize, size - i * BlockSize);
-                byte type = 0;
+                byte type = ImageFormat.TypeSkip;
                 uint crc = 0;
                 byte[] payload = null;
                 int payloadLen = 0;
@@ -206,18 +206,18 @@ internal sealed class Engine
                     bool same = false;
                     if (hashes != null)                       // nur Ketten tragen Blockprüfsummen
                     {
-                        var slot = hashes.AsSpan((int)(i * 16), 16);
-                        SHA256.HashData(buf.AsSpan(0, len)).AsSpan(0, 16).CopyTo(slot);
-                        same = parentHashes != null && slot.SequenceEqual(parentHashes.AsSpan((int)(i * 16), 16));
+                        var slot = hashes.AsSpan((int)(i * ImageFormat.HashSize), ImageFormat.HashSize);
+                        SHA256.HashData(buf.AsSpan(0, len)).AsSpan(0, ImageFormat.HashSize).CopyTo(slot);
+                        same = parentHashes != null && slot.SequenceEqual(parentHashes.AsSpan((int)(i * ImageFormat.HashSize), ImageFormat.HashSize));
                     }
-                    if (VirtualDisks.IsZero(buf, 0, len)) type = 1;
-                    else if (same) type = 4;
+                    if (VirtualDisks.IsZero(buf, 0, len)) type = ImageFormat.TypeZero;
+                    else if (same) type = ImageFormat.TypeRef;
                     else
                     {
                         dataBytes += len;
                         int n = Lz4.Compress(buf, len, packed, len - 1);
-                        if (n > 0) { type = 5; payload = packed; payloadLen = n; }
-                        else { type = 2; payload = buf; payloadLen = len; }
+                        if (n > 0) { type = ImageFormat.TypeLz4; payload = packed; payloadLen = n; }
+                        else { type = ImageFormat.TypeRaw; payload = buf; payloadLen = len; }
                     }
                 }
                 types[type]++;
@@ -243,26 +243,26 @@ internal sealed class Engine
             {
                 h.HashOffset = pos;
                 byte[] sec = crypto == null ? hashes : crypto.Seal(ImageCrypto.HashNonce, 238, Crc32.Compute(hashes, 0, hashes.Length), hashes, hashes.Length);
-                pos += WriteSection(w, "DSNAPHS1", count, sec);
+                pos += WriteSection(w, ImageFormat.HashMagic, count, sec);
             }
             long indexStart = pos;
             var idx = new byte[count * 8];
             for (long i = 0; i < count; i++) BitConverter.GetBytes(offsets[i]).CopyTo(idx, (int)(i * 8));
-            pos += WriteSection(w, "DSNAPIX1", count, idx);
+            pos += WriteSection(w, ImageFormat.IndexMagic, count, idx);
             var trailer = new byte[16];
             BitConverter.GetBytes(indexStart).CopyTo(trailer, 0);
-            Encoding.ASCII.GetBytes("DSNAPIX1").CopyTo(trailer, 8);
+            Encoding.ASCII.GetBytes(ImageFormat.IndexMagic).CopyTo(trailer, 8);
             w.Write(trailer, 0, 16);
             pos += 16;
 
             h.StoredBytes = pos;
             h.DataBytes = dataBytes;
-            h.Flags |= 1;                                       // vollständig
+            h.Flags |= ImageFormat.FlagComplete;
             w.RewriteHeader(h.ToBytes(crypto));
             w.Finish();
             Report("Sichern", size, size, pos, true);
-            Log("Gesichert: " + Util.Size(readBytes) + " gelesen, " + Util.Size(pos) + " gespeichert (" + (types[2] + types[5])
-                + " Datenblöcke, " + types[4] + " unverändert, " + types[1] + " leer, " + types[0] + " ungenutzt).");
+            Log("Gesichert: " + Util.Size(readBytes) + " gelesen, " + Util.Size(pos) + " gespeichert (" + (types[ImageFormat.TypeRaw] + types[ImageFormat.TypeLz4])
+                + " Datenblöcke, " + types[ImageFormat.TypeRef] + " unverändert, " + types[ImageFormat.TypeZero] + " leer, " + types[ImageFormat.TypeSkip] + " ungenutzt).");
             o.Result = h;
             if (o.VerifyAfter) Verify(o.ImagePath);
         }
@@ -370,8 +370,8 @@ internal sealed class Engine
     {
         Log("Prüfe " + ImageStore.FileName(path) + " …");
         using var s = ImageStore.OpenSequential(path);
-        var first = new byte[4096];
-        s.ReadExactly(first, 0, 4096);
+        var first = new byte[ImageFormat.HeaderSize];
+        s.ReadExactly(first, 0, first.Length);
         var h = ImageHeader.Parse(first);
         ImageCrypto crypto = h.Encrypted ? ImageKeys.Require(path, h) : null;
         var head = new byte[21];

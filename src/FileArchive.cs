@@ -145,7 +145,7 @@ namespace DiskSnap
 
         public void Load()
         {
-            byte[] sb = new byte[4096];
+            byte[] sb = new byte[FileArchiveFormat.Block];
             read(0, sb, 0, sb.Length);
             if (!IsArchive(sb)) throw new InvalidDataException("Keine DiskSnap-Dateisicherung.");
             // The header CRC covers the first 64 bytes and is stored right after them.
@@ -159,7 +159,7 @@ namespace DiskSnap
             Created = new DateTime(BitConverter.ToInt64(sb, 40), DateTimeKind.Utc).ToLocalTime();
             // The minimum of 12 is the catalog magic plus the entry count. The maximum keeps the
             // length usable as an array size.
-            if (CatalogLength < 12 || CatalogLength > 2147483647) throw new InvalidDataException("Katalog der Dateisicherung ist unplausibel.");
+            if (CatalogLength < 12 || CatalogLength > int.MaxValue) throw new InvalidDataException("Katalog der Dateisicherung ist unplausibel.");
             byte[] cat = new byte[CatalogLength];
             read(CatalogOffset, cat, 0, cat.Length);
             Entries = FileCatalog.Parse(cat);

@@ -111,9 +111,9 @@ internal sealed class FolderSource : IDiskSource
         // Layout: Daten ab 2 MB bzw. hinter den Daten der Vorgänger-Sicherung, deren Blöcke für unveränderte
         // Dateien wiederverwendet werden.
         var prev = new Dictionary<string, CatEntry>(StringComparer.OrdinalIgnoreCase);
-        // Data never starts below 2 MiB (2L << 20 = 2,097,152). A follow-up starts behind the
+        // Data never starts below 2 MiB (DataStart = 2,097,152). A follow-up starts behind the
         // aligned end of the previous data, so new runs never overlap reused blocks.
-        long dataStart = 2L << 20;
+        long dataStart = FileArchiveFormat.DataStart;
         if (previous != null)
         {
             // Only files are keyed. The lookup ignores case, matching the catalog's path handling.
@@ -191,8 +191,8 @@ internal sealed class FolderSource : IDiskSource
         // Layout: magic at 0, version (int 1) at 8, catalog offset 16, catalog length 24, data
         // start 32, UTC ticks 40, file count 48, byte total 56, CRC32 over bytes 0–63 at 64. The
         // CRC must be written last, after all the fields it covers.
-        superblock = new byte[4096];
-        Encoding.ASCII.GetBytes("DSFILES1").CopyTo(superblock, 0);
+        superblock = new byte[FileArchiveFormat.Block];
+        Encoding.ASCII.GetBytes(FileArchiveFormat.Magic).CopyTo(superblock, 0);
         BitConverter.GetBytes(1).CopyTo(superblock, 8);
         BitConverter.GetBytes(catalogOffset).CopyTo(superblock, 16);
         BitConverter.GetBytes((long)catalog.Length).CopyTo(superblock, 24);
@@ -301,7 +301,7 @@ internal sealed class FolderSource : IDiskSource
         // zeros. Superblock, catalog and pieces each overlay only their own range.
         Array.Clear(buf, off, count);
         long end = offset + count;
-        if (offset < 4096) Copy(superblock, 0, offset, buf, off, count);
+        if (offset < superblock.Length) Copy(superblock, 0, offset, buf, off, count);
         if (end > catalogOffset && offset < catalogOffset + catalog.Length) Copy(catalog, catalogOffset, offset, buf, off, count);
         int i = Array.BinarySearch(starts, offset);
         // On a miss, BinarySearch returns the complement of the insertion point. Stepping back one

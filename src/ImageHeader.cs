@@ -45,8 +45,8 @@ namespace DiskSnap
         public bool Chained { get { return Kind != 0; } }
         public string KindName { get { return Kind == 1 ? "Voll" : Kind == 2 ? "Differentiell" : Kind == 3 ? "Inkrementell" : "Einzel"; } }
 
-        public bool Complete { get { return (Flags & 1) != 0; } }  // fertig geschrieben?
-        public bool Encrypted { get { return (Flags & 8) != 0; } } // verschlüsselt?
+        public bool Complete { get { return (Flags & ImageFormat.FlagComplete) != 0; } }  // fertig geschrieben?
+        public bool Encrypted { get { return (Flags & ImageFormat.FlagEncrypted) != 0; } } // verschlüsselt?
         /// <summary>
         /// Encrypted metadata stays empty until a key is applied.
         /// </summary>
@@ -56,8 +56,8 @@ namespace DiskSnap
 
         public byte[] ToBytes(ImageCrypto crypto)
         {
-            byte[] b = new byte[4096];
-            Encoding.ASCII.GetBytes("DSNAP001", 0, 8, b, 0);
+            byte[] b = new byte[ImageFormat.HeaderSize];
+            Encoding.ASCII.GetBytes(ImageFormat.Magic, 0, 8, b, 0);
             BitConverter.GetBytes(Version).CopyTo(b, 8);
             BitConverter.GetBytes(SectorSize).CopyTo(b, 12);
             BitConverter.GetBytes(DiskSize).CopyTo(b, 16);
@@ -75,7 +75,7 @@ namespace DiskSnap
             byte[] meta = Encoding.UTF8.GetBytes(Meta);
             // Metadata must end where the next section starts: 3296 with a chain section, 3584
             // with only the encryption section, or else at the block end.
-            int metaLimit = Chained ? 4096 - 800 : Encrypted ? 3584 : 4096;
+            int metaLimit = Chained ? ImageFormat.ChainOffset : Encrypted ? ImageFormat.CryptoOffset : ImageFormat.HeaderSize;
             if (Encrypted)
             {
                 if (crypto == null) throw new InvalidOperationException("Schlüssel fehlt.");
@@ -95,8 +95,8 @@ namespace DiskSnap
             {
                 // Magic (8), Kind (4), three GUIDs (48), HashOffset (8), name length (2), name up
                 // to 200 bytes: it ends at 3566, before 3584.
-                int o = 3296;                                    // Kettenabschnitt
-                Encoding.ASCII.GetBytes("DSCHAIN1", 0, 8, b, o);
+                int o = ImageFormat.ChainOffset;                 // Kettenabschnitt
+                Encoding.ASCII.GetBytes(ImageFormat.ChainMagic, 0, 8, b, o);
                 BitConverter.GetBytes(Kind).CopyTo(b, o + 8);
                 ImageId.ToByteArray().CopyTo(b, o + 12);
                 ParentId.ToByteArray().CopyTo(b, o + 28);
@@ -112,8 +112,8 @@ namespace DiskSnap
             // chain data.
             if (Encrypted)
             {
-                int o = 3584;                                    // Verschlüsselungsabschnitt
-                Encoding.ASCII.GetBytes("DSCRYPT1", 0, 8, b, o);
+                int o = ImageFormat.CryptoOffset;                // Verschlüsselungsabschnitt
+                Encoding.ASCII.GetBytes(ImageFormat.CryptoMagic, 0, 8, b, o);
                 BitConverter.GetBytes(2).CopyTo(b, o + 8);       // Schema: 2 = Argon2id + AES-CTR + HMAC
                 BitConverter.GetBytes(KdfTime).CopyTo(b, o + 12);
                 BitConverter.GetBytes(KdfMemoryKiB).CopyTo(b, o + 16);
@@ -123,14 +123,14 @@ namespace DiskSnap
                 // The MAC covers bytes 0..3672; the encryption section fills 3584..3672 (8 + 4 +
                 // 12 + 32 + 32 = 88 bytes).
                 HeaderMac = crypto.HeaderMacFor(b);
-                Buffer.BlockCopy(HeaderMac, 0, b, 68 + 3604, 32);
+                Buffer.BlockCopy(HeaderMac, 0, b, ImageFormat.CryptoMacOffset, 32);
             }
             return b;
         }
 
         public static ImageHeader Parse(byte[] b)
         {
-            if (b.Length < 4096 || Encoding.ASCII.GetString(b, 0, 8) != "DSNAP001")
+            if (b.Length < ImageFormat.HeaderSize || Encoding.ASCII.GetString(b, 0, 8) != ImageFormat.Magic)
                 throw new InvalidDataException("Keine gültige DiskSnap-Imagedatei.");
             // Only fields 0..68 are covered, so later sections are validated by their own magic
             // values and range checks.
@@ -155,11 +155,11 @@ namespace DiskSnap
             // Unlock computes the header MAC over these exact bytes instead of a rebuilt header.
             h.Raw = (byte[])b.Clone();
 
-            int metaLimit = 4096;
+            int metaLimit = ImageFormat.HeaderSize;
             if (h.Version == 3)
             {
-                int o = 3296;
-                if (Encoding.ASCII.GetString(b, o, 8) != "DSCHAIN1")
+                int o = ImageFormat.ChainOffset;
+                if (Encoding.ASCII.GetString(b, o, 8) != ImageFormat.ChainMagic)
                     throw new InvalidDataException("Kettendaten im Image-Header sind beschädigt.");
                 h.Kind = BitConverter.ToInt32(b, o + 8);
                 byte[] g = new byte[16];
@@ -175,8 +175,8 @@ namespace DiskSnap
             }
             if (h.Encrypted && h.Version >= 2)
             {
-                int o = 3584;
-                if (Encoding.ASCII.GetString(b, o, 8) != "DSCRYPT1" || BitConverter.ToInt32(b, o + 8) != 2)
+                int o = ImageFormat.CryptoOffset;
+                if (Encoding.ASCII.GetString(b, o, 8) != ImageFormat.CryptoMagic || BitConverter.ToInt32(b, o + 8) != 2)
                     throw new InvalidDataException("Verschlüsselungsdaten im Image-Header sind beschädigt.");
                 h.KdfTime = BitConverter.ToInt32(b, o + 12);
                 h.KdfMemoryKiB = BitConverter.ToInt32(b, o + 16);
@@ -188,7 +188,7 @@ namespace DiskSnap
                     throw new InvalidDataException("Ungültige Verschlüsselungsparameter im Image-Header.");
                 h.KdfSalt = new byte[32]; Buffer.BlockCopy(b, o + 24, h.KdfSalt, 0, 32);
                 h.KeyCheck = new byte[32]; Buffer.BlockCopy(b, o + 56, h.KeyCheck, 0, 32);
-                h.HeaderMac = new byte[32]; Buffer.BlockCopy(b, 68 + 3604, h.HeaderMac, 0, 32);
+                h.HeaderMac = new byte[32]; Buffer.BlockCopy(b, ImageFormat.CryptoMacOffset, h.HeaderMac, 0, 32);
                 // The length is clamped to 0..(section start − 72), whatever the stored metaLen
                 // says.
                 int ml = Math.Max(0, Math.Min(metaLen, Math.Min(metaLimit, o) - 72));

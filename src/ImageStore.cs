@@ -117,7 +117,7 @@ namespace DiskSnap
         /// </summary>
         public static ImageHeader ReadHeader(string path)
         {
-            byte[] h = new byte[4096];
+            byte[] h = new byte[ImageFormat.HeaderSize];
             if (IsS3(path))
             {
                 string key;

@@ -40,7 +40,7 @@ namespace DiskSnap
             try
             {
                 src = ImageStore.OpenRandom(path);
-                byte[] first = new byte[4096];
+                byte[] first = new byte[ImageFormat.HeaderSize];
                 src.Read(0, first, 0, first.Length);
                 Header = ImageHeader.Parse(first);
                 // Only images whose header has flag bit 1 (Complete) are opened.
@@ -83,7 +83,7 @@ namespace DiskSnap
         {
             // Each block needs at least its 21-byte record head, so a file of 4096 + 1 MiB holds
             // at most 1048576 / 21 = 49932 blocks.
-            long avail = Math.Max(0, src.Length - 4096);
+            long avail = Math.Max(0, src.Length - ImageFormat.HeaderSize);
             if (Header.ChunkSize <= 0 || Header.ChunkCount < 0 || Header.ChunkCount > avail / 21)
                 throw new InvalidDataException("Image-Header ist beschädigt (Blockanzahl).");
         }
@@ -93,18 +93,18 @@ namespace DiskSnap
             long len = src.Length;
             // Files this short cannot hold an index head and trailer, so they fall back to the
             // scan.
-            if (len < 4096 + 48) return false;
+            if (len < ImageFormat.HeaderSize + 48) return false;
             byte[] tail = new byte[16];
             ReadFile(len - 16, tail, 0, 16);
             // Trailer is the last 16 bytes: 8-byte index start, then the magic.
-            if (Encoding.ASCII.GetString(tail, 8, 8) != "DSNAPIX1") return false;
+            if (Encoding.ASCII.GetString(tail, 8, 8) != ImageFormat.IndexMagic) return false;
             long idxStart = BitConverter.ToInt64(tail, 0);
             // Leaves room for the 16-byte index head and the 16-byte trailer.
-            if (idxStart < 4096 || idxStart > len - 32) return false;
+            if (idxStart < ImageFormat.HeaderSize || idxStart > len - 32) return false;
             byte[] hdr = new byte[16];
             ReadFile(idxStart, hdr, 0, 16);
             long count = BitConverter.ToInt64(hdr, 8);
-            if (Encoding.ASCII.GetString(hdr, 0, 8) != "DSNAPIX1" || count != Header.ChunkCount) return false;
+            if (Encoding.ASCII.GetString(hdr, 0, 8) != ImageFormat.IndexMagic || count != Header.ChunkCount) return false;
             // The offsets must fit between the index head and the trailer, and count * 8 must fit
             // in an int-sized array.
             if (count > (len - 32 - idxStart) / 8 || count > int.MaxValue / 8) return false;
@@ -115,7 +115,7 @@ namespace DiskSnap
             {
                 long r = BitConverter.ToInt64(raw, (int)(i * 8));
                 // Every offset must leave room for a full 21-byte record head.
-                if (r < 4096 || r > len - 21) return false;
+                if (r < ImageFormat.HeaderSize || r > len - 21) return false;
                 loaded[i] = r;
             }
             // Assigned only after every entry passed, so a partly valid index is never used.
@@ -126,14 +126,14 @@ namespace DiskSnap
         private void ScanIndex(Action<string> status)
         {
             records = new long[Header.ChunkCount];
-            long p = 4096;
+            long p = ImageFormat.HeaderSize;
             byte[] rec = new byte[21];
             for (long i = 0; i < Header.ChunkCount; i++)
             {
                 // Record head: magic (4), block index (8), type (1), payload length (4), CRC (4).
                 records[i] = p;
                 ReadFile(p, rec, 0, rec.Length);
-                if (BitConverter.ToUInt32(rec, 0) != 0x4B4E4253 || BitConverter.ToInt64(rec, 4) != i ||
+                if (BitConverter.ToUInt32(rec, 0) != Engine.RecordMagic || BitConverter.ToInt64(rec, 4) != i ||
                     BitConverter.ToInt32(rec, 13) < 0)
                     throw new InvalidDataException("Image beschädigt bei Block " + i + ".");
                 // Records are packed back to back, so the next one starts after this head and
@@ -154,7 +154,7 @@ namespace DiskSnap
                 Engine.Chunk c = ReadChunk(idx);
                 // Type 4 carries no data of its own. Type and data come from the same index in the
                 // predecessor, while Index, Crc and Length stay from this image.
-                if (c.Type == 4)
+                if (c.Type == ImageFormat.TypeRef)
                 {
                     if (Parent == null) throw new InvalidDataException(
                         "Block " + idx + " verweist auf eine fehlende Vorgänger-Sicherung.");
@@ -227,14 +227,14 @@ namespace DiskSnap
                 throw new InvalidDataException("Die Sicherung enthält keine Blockprüfsummen.");
             byte[] head = new byte[16];
             ReadFile(Header.HashOffset, head, 0, 16);
-            if (Encoding.ASCII.GetString(head, 0, 8) != "DSNAPHS1" || BitConverter.ToInt64(head, 8) != Header.ChunkCount)
+            if (Encoding.ASCII.GetString(head, 0, 8) != ImageFormat.HashMagic || BitConverter.ToInt64(head, 8) != Header.ChunkCount)
                 throw new InvalidDataException("Blockprüfsummen der Sicherung sind beschädigt.");
             // Keeps 4 + rawLen + TagSize within int for the encrypted buffer below.
-            if (Header.ChunkCount < 0 || Header.ChunkCount > (int.MaxValue - 4 - ImageCrypto.TagSize) / 16 ||
-                Header.ChunkCount * 16 > src.Length - Header.HashOffset - 16)
+            if (Header.ChunkCount < 0 || Header.ChunkCount > (int.MaxValue - 4 - ImageCrypto.TagSize) / ImageFormat.HashSize ||
+                Header.ChunkCount * ImageFormat.HashSize > src.Length - Header.HashOffset - 16)
                 throw new InvalidDataException("Blockprüfsummen der Sicherung sind beschädigt.");
             // 16 bytes per block: 1,000,000 blocks give 16,000,000 bytes.
-            int rawLen = (int)(Header.ChunkCount * 16);
+            int rawLen = (int)(Header.ChunkCount * ImageFormat.HashSize);
             if (crypto == null)
             {
                 byte[] data = new byte[rawLen];
@@ -245,8 +245,7 @@ namespace DiskSnap
             // HashNonce with type 238, and the CRC is discarded.
             byte[] sealed_ = new byte[4 + rawLen + ImageCrypto.TagSize];
             ReadFile(Header.HashOffset + 16, sealed_, 0, sealed_.Length);
-            uint dummy;
-            return crypto.Open(ImageCrypto.HashNonce, 238, sealed_, out dummy);
+            return crypto.Open(ImageCrypto.HashNonce, 238, sealed_, out _);
         }
 
         /// <summary>
