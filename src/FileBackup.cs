@@ -153,17 +153,17 @@ internal static class FileRestore
     /// Pfadteil durch '_'.</summary>
     private static string WindowsName(string relPath)
     {
-        var packs = relPath.Split('\\');
-        for (int i = 0; i < packs.Length; i++)
+        var segments = relPath.Split('\\');
+        for (int i = 0; i < segments.Length; i++)
         {
-            var chars = new System.Text.StringBuilder(packs[i]);
+            var chars = new System.Text.StringBuilder(segments[i]);
             for (int j = 0; j < chars.Length; j++)
                 if (chars[j] < 0x20 || "<>:\"/|?*".IndexOf(chars[j]) >= 0) chars[j] = '_';
             if (chars.Length > 0 && (chars[chars.Length - 1] == '.' || chars[chars.Length - 1] == ' '))
                 chars[chars.Length - 1] = '_';   // würde von Win32 sonst abgeschnitten
-            packs[i] = chars.ToString();
+            segments[i] = chars.ToString();
         }
-        return string.Join("\\", packs);
+        return string.Join("\\", segments);
     }
 
     private static void Restore(FileArchive a, FsEntry e, Dictionary<long, string> rel, string root,

@@ -47,7 +47,7 @@ static class Lz4
             {
                 uint v = *(uint*)(s + ip);
                 // 2,654,435,761 als negativer Int, vorzeichenlos verschoben.
-                int slot = (int)v * -1640531535 >>> (32 - HashLog);
+                int slot = (int)(v * 2654435761u >> (32 - HashLog));
                 int cand = h[slot];
                 h[slot] = ip;
                 // Rejects slots at or past ip, slots more than 65535 back, and hash collisions

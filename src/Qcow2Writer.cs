@@ -1,13 +1,12 @@
 using System;
 using System.IO;
-using System.Management;
 
 namespace DiskSnap;
 
 /// <summary>QCOW2: Null-Cluster werden als nicht vorhanden geführt (v3-Format).</summary>
 internal class Qcow2Writer : IDiskWriter
 {
-    const int ClusterBits = 16, Cluster = 65536, L2Entries = 65536 / 8;
+    const int ClusterBits = 16, Cluster = 65536, L2Entries = Cluster / 8;
     const long Copied = unchecked((long)0x8000000000000000UL);
 
     readonly string path;
@@ -65,29 +64,29 @@ internal class Qcow2Writer : IDiskWriter
         next += l1raw.Length;
 
         // Freiraumverzeichnis: zuerst die Tabelle, dann ein Block je 32768 Cluster
-        long rc = 32768;
-        long g = 0, h = 0;
+        long perBlock = Cluster / 2;
+        long blocks = 0, tableClusters = 0;
         long clusters;
         while (true)
         {
-            clusters = next / Cluster + h + g;
-            long b = (clusters + rc - 1) / rc;
-            long z = (b * 8 + Cluster - 1) / Cluster;
-            if (b == g && z == h) break;
-            g = b; h = z;
+            clusters = next / Cluster + tableClusters + blocks;
+            long needBlocks = (clusters + perBlock - 1) / perBlock;
+            long needTable = (needBlocks * 8 + Cluster - 1) / Cluster;
+            if (needBlocks == blocks && needTable == tableClusters) break;
+            blocks = needBlocks; tableClusters = needTable;
         }
         long rcOff = next;
-        long rootOff = next + h * Cluster;
-        var rt = new byte[h * Cluster];
-        for (long i = 0; i < g; i++) VirtualDisks.PutBE64(rt, (int)(i * 8), rootOff + i * Cluster);
-        fs.Position = rcOff; fs.Write(rt, 0, rt.Length);
-        for (long i = 0; i < g; i++)
+        long blocksOff = next + tableClusters * Cluster;
+        var table = new byte[tableClusters * Cluster];
+        for (long i = 0; i < blocks; i++) VirtualDisks.PutBE64(table, (int)(i * 8), blocksOff + i * Cluster);
+        fs.Position = rcOff; fs.Write(table, 0, table.Length);
+        for (long i = 0; i < blocks; i++)
         {
             var b = new byte[Cluster];
-            for (long j = 0; j < rc; j++)
+            for (long j = 0; j < perBlock; j++)
             {
-                long z2 = i * rc + j;
-                if (z2 >= clusters) break;
+                long cluster = i * perBlock + j;
+                if (cluster >= clusters) break;
                 b[j * 2] = 0; b[j * 2 + 1] = 1; // Zähler 1
             }
             fs.Write(b, 0, Cluster);
@@ -102,7 +101,7 @@ internal class Qcow2Writer : IDiskWriter
         VirtualDisks.PutBE32(hdr, 36, (uint)l2.Length);
         VirtualDisks.PutBE64(hdr, 40, l1Off);
         VirtualDisks.PutBE64(hdr, 48, rcOff);
-        VirtualDisks.PutBE32(hdr, 56, (uint)h);
+        VirtualDisks.PutBE32(hdr, 56, (uint)tableClusters);
         VirtualDisks.PutBE32(hdr, 96, 4);          // Zähler-Breite: 16 Bit
         VirtualDisks.PutBE32(hdr, 100, 104);       // Länge des Kopfes
         fs.Position = 0; fs.Write(hdr, 0, Cluster);

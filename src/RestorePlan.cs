@@ -112,10 +112,10 @@ internal class RestorePlan
         {
             byte[] b = new byte[512];
             img.ReadDisk(part.SrcStart, b, 0, 512);
-            string oem3 = Encoding.ASCII.GetString(b, 3, 8);
+            string oemId = Encoding.ASCII.GetString(b, 3, 8);
             // An empty Fs means the type is unknown. Only NTFS is ever shrunk, and only NTFS and
             // FAT boot sectors are patched.
-            part.Fs = oem3 == "NTFS    " ? "NTFS" : oem3.StartsWith("ReFS") ? "ReFS" : oem3.StartsWith("-FVE-FS-") ? "BitLocker" :
+            part.Fs = oemId == "NTFS    " ? "NTFS" : oemId.StartsWith("ReFS") ? "ReFS" : oemId.StartsWith("-FVE-FS-") ? "BitLocker" :
                 Encoding.ASCII.GetString(b, 82, 5) == "FAT32" ? "FAT32" : Encoding.ASCII.GetString(b, 54, 3) == "FAT" ? "FAT" : "";
         }
     }
@@ -126,10 +126,10 @@ internal class RestorePlan
         get
         {
             // MBR sector fields are 32-bit, so the usable end is capped at 0xFFFFFFFF sectors.
-            long tgtSeg = target / ss;
-            if (!gpt) return Math.Min(tgtSeg, 0xFFFFFFFFL) * ss;
+            long targetSectors = target / ss;
+            if (!gpt) return Math.Min(targetSectors, 0xFFFFFFFFL) * ss;
             // 1 Sektor Backup-Header + Platz für die Sicherungskopie der Einträge am Ende
-            return (tgtSeg - 1 - EntrySectors) * ss;
+            return (targetSectors - 1 - EntrySectors) * ss;
         }
     }
     private int EntrySectors => gptEntries.Length / ss;

@@ -49,7 +49,7 @@ internal class VmdkWriter : IDiskWriter
 
     public void Write(long offset, byte[] buf, int off, int count)
     {
-        if (offset % Grain != 0 || count % GtEntries != 0)
+        if (offset % Grain != 0 || count % 512 != 0)
             throw new ArgumentException("VMDK: unausgerichteter Schreibzugriff.");
         for (int i = 0; i < count; i += Grain)
         {
@@ -72,14 +72,14 @@ internal class VmdkWriter : IDiskWriter
     public void Finish()
     {
         // Datei-Kopf
-        var mark = new byte[GtEntries];
-        Put(mark, 0, "KDMV"); Put(mark, 4, 1); Put(mark, 8, 1);
-        Put(mark, 12, capacity); Put(mark, 20, GrainSectors); Put(mark, 28, 1);
-        Put(mark, 36, 20); Put(mark, 44, GtEntries);
-        Put(mark, 48, 0); Put(mark, 56, gdOffset); Put(mark, 64, overhead);
-        mark[72] = 0; mark[73] = (byte)'\n'; mark[74] = (byte)' '; mark[75] = (byte)'\r'; mark[76] = (byte)'\n';
+        var header = new byte[512];
+        Put(header, 0, "KDMV"); Put(header, 4, 1); Put(header, 8, 1);
+        Put(header, 12, capacity); Put(header, 20, GrainSectors); Put(header, 28, 1);
+        Put(header, 36, 20); Put(header, 44, GtEntries);
+        Put(header, 48, 0); Put(header, 56, gdOffset); Put(header, 64, overhead);
+        header[72] = 0; header[73] = (byte)'\n'; header[74] = (byte)' '; header[75] = (byte)'\r'; header[76] = (byte)'\n';
         fs.Position = 0;
-        fs.Write(mark, 0, GtEntries);
+        fs.Write(header, 0, header.Length);
 
         // Beschreibung direkt nach dem Kopf (ab Sektor 1, 20 Sektoren lang)
         long cyl = Math.Min(capacity / 16065, 65535);
