@@ -10,7 +10,6 @@ namespace DiskSnap;
 internal static class Argon2
 {
     public const int Argon2d = 0, Argon2i = 1, Argon2id = 2;
-    public const int I = Argon2i, ID = Argon2id;
 
     public static byte[] Hash(int type, byte[] password, byte[] salt, int time, int memoryKiB, int lanes, int outLen)
         => Hash(type, password, salt, time, memoryKiB, lanes, outLen, null, null);

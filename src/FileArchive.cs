@@ -321,14 +321,14 @@ namespace DiskSnap
             return "\\\\?\\" + full.TrimEnd('\\');
         }
 
-        public bool GetAttributes(string path, out uint attr) { return Native2.GetAttributes(path, out attr); }
-        public bool Stat(string path, out Native2.FindData f) { return Native2.Stat(path, out f); }
-        public List<Native2.FindData> List(string dir) { return Native2.List(dir); }
+        public bool GetAttributes(string path, out uint attr) { return NativeFiles.GetAttributes(path, out attr); }
+        public bool Stat(string path, out NativeFiles.FindData f) { return NativeFiles.Stat(path, out f); }
+        public List<NativeFiles.FindData> List(string dir) { return NativeFiles.List(dir); }
         public string Child(string dir, string name) { return dir + "\\" + name; }
         /// <summary>
         /// A buffer size of 1 makes FileStream do no buffering of its own.
         /// </summary>
-        public Stream OpenRead(string path) { return new FileStream(Native2.OpenRead(path), FileAccess.Read, 1); }
+        public Stream OpenRead(string path) { return new FileStream(NativeFiles.OpenRead(path), FileAccess.Read, 1); }
         public void Prepare() { Privileges.EnableBackup(); }
     }
 }

@@ -87,7 +87,7 @@ internal sealed class FolderSource : IDiskSource
                 // A rel without a backslash has no ancestors, so EnsureDirs gets null and the
                 // file's parent is -1.
                 int p = EnsureDirs(cat, dirIndex, slash > 0 ? rel.Substring(0, slash) : null);
-                Native2.FindData fd;
+                NativeFiles.FindData fd;
                 // A single file that cannot be stat'ed, or that is a device, is left out without
                 // adding to sourceErrors.
                 if (files.Stat(read, out fd) && (fd.Attributes & DEVICE) == 0)
@@ -232,7 +232,7 @@ internal sealed class FolderSource : IDiskSource
     /// </summary>
     private void Walk(List<CatEntry> cat, Dictionary<string, int> dirIndex, int dirIdx, string rel, string readDir, Regex exclude)
     {
-        List<Native2.FindData> list;
+        List<NativeFiles.FindData> list;
         try { list = Files.List(readDir); } catch (Exception e)
         {
             if (rel == walkRoot) sourceErrors.Add("„" + FileArchive.OriginalPath(rel) + "“ nicht lesbar (" + e.Message + ")");
@@ -240,7 +240,7 @@ internal sealed class FolderSource : IDiskSource
             return;
         }
         // Sorting by name ignoring case makes catalog order independent of enumeration order.
-        list.Sort(delegate(Native2.FindData a, Native2.FindData b) { return string.Compare(a.Name, b.Name, StringComparison.OrdinalIgnoreCase); });
+        list.Sort(delegate(NativeFiles.FindData a, NativeFiles.FindData b) { return string.Compare(a.Name, b.Name, StringComparison.OrdinalIgnoreCase); });
         foreach (var f in list)
         {
             // Patterns match the bare name, not the path. A matching folder drops its whole
@@ -264,7 +264,7 @@ internal sealed class FolderSource : IDiskSource
         }
     }
 
-    private void AddFile(List<CatEntry> cat, int parent, string rel, Native2.FindData fd, string readPath)
+    private void AddFile(List<CatEntry> cat, int parent, string rel, NativeFiles.FindData fd, string readPath)
     {
         var name = fd.Name;
         var e = new CatEntry { IsDir = false, Parent = parent, Name = name, Path = rel,

@@ -253,42 +253,42 @@ static class Imsm
             // höchsten Trefferzahl bei der Dateisystemprüfung wählen.
             var candidates = new List<int[]>();
             Permute(slot, freePos, free, new bool[free.Count], 0, candidates);
-            int best2 = int.MinValue;
-            var scered = new List<int[]>();
+            int bestScore = int.MinValue;
+            var bestOrders = new List<int[]>();
             foreach (var c in candidates)
             {
                 int sum = 0;
                 // A candidate's score is the sum over every volume of the family, because all
                 // volumes share the same disk order.
                 foreach (var dev in best.Devs) sum += ScoreVolume(Build(dev, best.Family, c), readers);
-                if (sum > best2) { best2 = sum; scered.Clear(); scered.Add(c); }
-                else if (sum == best2) scered.Add(c);
+                if (sum > bestScore) { bestScore = sum; bestOrders.Clear(); bestOrders.Add(c); }
+                else if (sum == bestScore) bestOrders.Add(c);
             }
-            chosen = scered[0];
+            chosen = bestOrders[0];
             // Unterscheiden sich gleich bewertete Reihenfolgen im Aufbau, ist die
             // Zuordnung nicht eindeutig.
             {
-                string? key0 = null;
-                foreach (var c in scered)
+                string? firstKey = null;
+                foreach (var c in bestOrders)
                 {
                     string key = "";
                     // LayoutKey ignores the order within mirrors, so swapping two mirrored disks
                     // does not count as a different layout.
                     foreach (var dev in best.Devs) key += LayoutKey(Build(dev, best.Family, c)) + "|";
-                    if (key0 == null) key0 = key;
-                    else if (key != key0) ambiguous = true;
+                    if (firstKey == null) firstKey = key;
+                    else if (key != firstKey) ambiguous = true;
                 }
                 // When nothing recognisable was found, any layout difference among all candidates
                 // makes the order ambiguous.
-                if (best2 <= 0 && candidates.Count > 1)
+                if (bestScore <= 0 && candidates.Count > 1)
                 {
-                    string? key1 = null;
+                    string? firstAnyKey = null;
                     foreach (var c in candidates)
                     {
                         string key = "";
                         foreach (var dev in best.Devs) key += LayoutKey(Build(dev, best.Family, c)) + "|";
-                        if (key1 == null) key1 = key;
-                        else if (key != key1) ambiguous = true;
+                        if (firstAnyKey == null) firstAnyKey = key;
+                        else if (key != firstAnyKey) ambiguous = true;
                     }
                 }
             }

@@ -66,8 +66,8 @@ interface ISourceFiles
     /// </summary>
     string ReadBase(string full, bool snapshot, Dictionary<string, string> cache, List<IDisposable> keep, Action<string> log);
     bool GetAttributes(string path, out uint attr);
-    bool Stat(string path, out Native2.FindData f);
-    List<Native2.FindData> List(string dir);
+    bool Stat(string path, out NativeFiles.FindData f);
+    List<NativeFiles.FindData> List(string dir);
     string Child(string dir, string name);              // full path of a child name under dir
     Stream OpenRead(string path);
     void Prepare();

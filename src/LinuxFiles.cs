@@ -29,7 +29,7 @@ namespace DiskSnap
             return ok;
         }
 
-        public bool Stat(string path, out Native2.FindData f)
+        public bool Stat(string path, out NativeFiles.FindData f)
         {
             FileSystemInfo i = Directory.Exists(path) ? new DirectoryInfo(path) : new FileInfo(path);
             f = default;
@@ -38,9 +38,9 @@ namespace DiskSnap
             return true;
         }
 
-        public List<Native2.FindData> List(string dir)
+        public List<NativeFiles.FindData> List(string dir)
         {
-            var res = new List<Native2.FindData>();
+            var res = new List<NativeFiles.FindData>();
             foreach (var i in new DirectoryInfo(dir).EnumerateFileSystemInfos()) res.Add(Convert(i));
             return res;
         }
@@ -51,12 +51,12 @@ namespace DiskSnap
 
         public void Prepare() { }
 
-        static Native2.FindData Convert(FileSystemInfo i)
+        static NativeFiles.FindData Convert(FileSystemInfo i)
         {
             uint attr = (uint)i.Attributes;
             bool dir = (attr & DIRECTORY) != 0, link = (attr & REPARSE_POINT) != 0;
             if (!dir && !link && !IsRegular(i.FullName)) attr |= DEVICE;       // Gerät, FIFO, Socket
-            return new Native2.FindData
+            return new NativeFiles.FindData
             {
                 Name = i.Name, Attributes = attr,
                 Size = dir || link ? 0 : ((FileInfo)i).Length,

@@ -163,10 +163,10 @@ namespace DiskSnap
                 int kl = (int)area.L("key_size");
                 byte[] salt = Convert.FromBase64String(kdf.S("salt"));
                 byte[] kek;
-                string ka = kdf.S("type");
-                if (ka == "pbkdf2") kek = LuksCrypto.Pbkdf2(kdf.S("hash"), pw, salt, (int)kdf.L("iterations"), kl);
-                else if (ka == "argon2id" || ka == "argon2i")
-                    kek = Argon2.Hash(ka == "argon2id" ? Argon2.ID : Argon2.I, pw, salt,
+                string kdfType = kdf.S("type");
+                if (kdfType == "pbkdf2") kek = LuksCrypto.Pbkdf2(kdf.S("hash"), pw, salt, (int)kdf.L("iterations"), kl);
+                else if (kdfType == "argon2id" || kdfType == "argon2i")
+                    kek = Argon2.Hash(kdfType == "argon2id" ? Argon2.Argon2id : Argon2.Argon2i, pw, salt,
                         (int)kdf.L("time"), (int)kdf.L("memory"), (int)kdf.L("cpus"), kl);
                 else continue;
                 byte[] mk = SplitKey(kek, area.S("encryption"), area.L("offset"), (int)ks.L("key_size"),

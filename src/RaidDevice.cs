@@ -177,9 +177,9 @@ sealed class RaidDevice : IDisposable
             {
                 int pairs = N / 2;
                 int p = (int)(stripeIdx % pairs);
-                long roffw = pbaBytes + (stripeIdx / pairs) * stripBytes + within;
-                WriteMember(2 * p, roffw, buf, done, chunk);
-                WriteMember(2 * p + 1, roffw, buf, done, chunk);      // Paar spiegeln
+                long memberOffset = pbaBytes + (stripeIdx / pairs) * stripBytes + within;
+                WriteMember(2 * p, memberOffset, buf, done, chunk);
+                WriteMember(2 * p + 1, memberOffset, buf, done, chunk);      // Paar spiegeln
             }
             off += chunk; done += chunk; count -= chunk;
         }
@@ -200,7 +200,7 @@ sealed class RaidDevice : IDisposable
             long rowStart = rowIdx * rowBytes;
             long within = off - rowStart;
             int seg = (int)Math.Min(count, rowBytes - within);
-            long rowRoff = pbaBytes + rowIdx * stripBytes;
+            long rowOffset = pbaBytes + rowIdx * stripBytes;
             // On a partial row the old contents are loaded first, so the parity covers the whole
             // row. This calls Read while holding sync, which works because Monitor is reentrant on
             // the same thread.
@@ -213,12 +213,12 @@ sealed class RaidDevice : IDisposable
             for (int k = 0; k < N - 1; k++)
             {
                 int m = DataMember(baseStripeIdx + k, rowIdx);
-                if (handles![m] != null) WriteMember(m, rowRoff, rowBuf, (int)(k * stripBytes), (int)stripBytes);
+                if (handles![m] != null) WriteMember(m, rowOffset, rowBuf, (int)(k * stripBytes), (int)stripBytes);
                 for (int i = 0; i < stripBytes; i++) par[i] ^= rowBuf[k * stripBytes + i];
             }
             // Parity is written after the data strips of the row and is recomputed entirely from
             // the merged row.
-            if (handles![ParityMember(rowIdx)] != null) WriteMember(ParityMember(rowIdx), rowRoff, par, 0, (int)stripBytes);
+            if (handles![ParityMember(rowIdx)] != null) WriteMember(ParityMember(rowIdx), rowOffset, par, 0, (int)stripBytes);
             off += seg; done += seg; count -= seg;
         }
     }

@@ -82,17 +82,17 @@ namespace DiskSnap
         {
             // The depth limit stops cyclic or corrupt child references from recursing without end.
             if (depth > 12) throw new InvalidDataException("ReFS: Baum zu tief.");
-            int nB = desc + U32(b, desc);
-            int level = b[nB + 12];
-            int first = U32(b, nB + 16), used = U32(b, nB + 32);
+            int node = desc + U32(b, desc);
+            int level = b[node + 12];
+            int first = U32(b, node + 16), used = U32(b, node + 32);
             // The node header is checked before any row offset is used. Rows that still point
             // outside the page are skipped below.
-            if (first < 0 || used < first || nB + used > b.Length) throw new InvalidDataException("ReFS: Knoten beschädigt.");
+            if (first < 0 || used < first || node + used > b.Length) throw new InvalidDataException("ReFS: Knoten beschädigt.");
             for (int off = first; off + 4 <= used; off += 4)
             {
                 // All row fields are relative to the row start r: key offset and length at +4/+6,
                 // value offset and length at +10/+12.
-                int r = nB + U16(b, nB + off), ko = r + U16(b, r + 4), kl = U16(b, r + 6), vo = r + U16(b, r + 10), vl = U16(b, r + 12);
+                int r = node + U16(b, node + off), ko = r + U16(b, r + 4), kl = U16(b, r + 6), vo = r + U16(b, r + 10), vl = U16(b, r + 12);
                 if (vo + vl > b.Length || ko + kl > b.Length) continue;
                 if (level > 0)
                 {

@@ -48,7 +48,7 @@ internal static class Secrets
     public static string HashPassword(string password)
     {
         byte[] salt = RandomNumberGenerator.GetBytes(16);
-        byte[] hash = Argon2.Hash(Argon2.ID, Encoding.UTF8.GetBytes(password), salt, Time, MemoryKiB, Lanes, 32);
+        byte[] hash = Argon2.Hash(Argon2.Argon2id, Encoding.UTF8.GetBytes(password), salt, Time, MemoryKiB, Lanes, 32);
         return "argon2id$" + Time + "$" + MemoryKiB + "$" + Lanes + "$" + Convert.ToBase64String(salt) + "$" + Convert.ToBase64String(hash);
     }
 
@@ -58,7 +58,7 @@ internal static class Secrets
         if (f.Length != 6 || f[0] != "argon2id" || !int.TryParse(f[1], out int t) || !int.TryParse(f[2], out int m) || !int.TryParse(f[3], out int p))
             return false;
         byte[] want = Convert.FromBase64String(f[5]);
-        return LuksCrypto.Equal(Argon2.Hash(Argon2.ID, Encoding.UTF8.GetBytes(password ?? ""), Convert.FromBase64String(f[4]), t, m, p, want.Length), want);
+        return LuksCrypto.Equal(Argon2.Hash(Argon2.Argon2id, Encoding.UTF8.GetBytes(password ?? ""), Convert.FromBase64String(f[4]), t, m, p, want.Length), want);
     }
 
     static byte[] Key()

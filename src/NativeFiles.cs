@@ -3,7 +3,7 @@ using Microsoft.Win32.SafeHandles;
 
 namespace DiskSnap;
 
-internal static class Native2
+internal static class NativeFiles
 {
     [DllImport("kernel32.dll", EntryPoint = "FindFirstFileEx", CharSet = CharSet.Unicode, SetLastError = true)]
     static extern IntPtr FindFirstFileEx(string name, int infoLevel, out WIN32_FIND_DATA data, int searchOp, IntPtr filter, int flags);
