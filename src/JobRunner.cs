@@ -153,7 +153,7 @@ internal static class JobRunner
         if (opt.Result?.Kind > 1 && parent != null) ExtendChainLock(j, ChainPaths(j, backups, parent), e);
         Cleanup(j, e);
         var r = opt.Result;
-        return (r == null ? "" : r.Kind == 1 ? "Vollsicherung" : r.Kind == 2 ? "Differentiell" : "Inkrementell")
+        return (r == null ? "" : KindText(r.Kind))
             + (r != null ? ", " + Util.Size(r.StoredBytes) : "") + ", Dauer " + Util.Duration(sw.Elapsed.TotalSeconds) + ".";
     }
 

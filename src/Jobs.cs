@@ -303,11 +303,11 @@ namespace DiskSnap
         }
 
         /// <summary>
-        /// MinValue is written as "". PD maps "" and unparseable text back to MinValue. The
+        /// MinValue is written as "". ParseDate maps "" and unparseable text back to MinValue. The
         /// round-trip "o" format keeps the DateTimeKind.
         /// </summary>
-        private static string D(DateTime t) { return t == DateTime.MinValue ? "" : t.ToString("o", CultureInfo.InvariantCulture); }
-        private static DateTime PD(string s) { DateTime d; return DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out d) ? d : DateTime.MinValue; }
+        private static string DateText(DateTime t) { return t == DateTime.MinValue ? "" : t.ToString("o", CultureInfo.InvariantCulture); }
+        private static DateTime ParseDate(string s) { DateTime d; return DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out d) ? d : DateTime.MinValue; }
         /// <summary>
         /// The format is one key per line, so a line break in a value would start a new entry.
         /// </summary>
@@ -353,16 +353,16 @@ namespace DiskSnap
                     new KeyValuePair<string,string>("Passwort", Protect(j.Password)),
                     new KeyValuePair<string,string>("Pruefen", j.Verify ? "1" : "0"),
                     new KeyValuePair<string,string>("Vss", j.Vss ? "1" : "0"),
-                    new KeyValuePair<string,string>("Angelegt", D(j.Created)),
-                    new KeyValuePair<string,string>("LetzterLauf", D(j.LastRun)),
-                    new KeyValuePair<string,string>("LetzterErfolg", D(j.LastSuccess)),
+                    new KeyValuePair<string,string>("Angelegt", DateText(j.Created)),
+                    new KeyValuePair<string,string>("LetzterLauf", DateText(j.LastRun)),
+                    new KeyValuePair<string,string>("LetzterErfolg", DateText(j.LastSuccess)),
                     new KeyValuePair<string,string>("Ergebnis", j.LastResult),
                     new KeyValuePair<string,string>("ErgebnisOk", j.LastOk ? "1" : "0"),
                     new KeyValuePair<string,string>("Netzfehler", j.LastNetError ? "1" : "0"),
                     new KeyValuePair<string,string>("Wiederholungen", j.NetRetries.ToString()),
                     new KeyValuePair<string,string>("QuotaInfo", j.QuotaInfo),
                     new KeyValuePair<string,string>("QuotaWarnung", j.QuotaWarning),
-                    new KeyValuePair<string,string>("QuotaGeprueft", D(j.QuotaChecked)),
+                    new KeyValuePair<string,string>("QuotaGeprueft", DateText(j.QuotaChecked)),
                 })
                 {
                     s.Append(kv.Key).Append('=').Append(Clean(kv.Value)).Append("\r\n");
@@ -435,16 +435,16 @@ namespace DiskSnap
                         case "Passwort": cur.Password = Unprotect(val); break;
                         case "Pruefen": cur.Verify = val == "1"; break;
                         case "Vss": cur.Vss = val == "1"; break;
-                        case "Angelegt": cur.Created = PD(val); break;
-                        case "LetzterLauf": cur.LastRun = PD(val); break;
-                        case "LetzterErfolg": cur.LastSuccess = PD(val); break;
+                        case "Angelegt": cur.Created = ParseDate(val); break;
+                        case "LetzterLauf": cur.LastRun = ParseDate(val); break;
+                        case "LetzterErfolg": cur.LastSuccess = ParseDate(val); break;
                         case "Ergebnis": cur.LastResult = val; break;
                         case "ErgebnisOk": cur.LastOk = val == "1"; break;
                         case "Netzfehler": cur.LastNetError = val == "1"; break;
                         case "Wiederholungen": cur.NetRetries = Math.Max(0, n); break;
                         case "QuotaInfo": cur.QuotaInfo = val; break;
                         case "QuotaWarnung": cur.QuotaWarning = val; break;
-                        case "QuotaGeprueft": cur.QuotaChecked = PD(val); break;
+                        case "QuotaGeprueft": cur.QuotaChecked = ParseDate(val); break;
                     }
                 }
                 catch (InvalidDataException ex) { failed.Add(new KeyValuePair<BackupJob, string>(cur, ex.Message)); }

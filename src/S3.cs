@@ -143,7 +143,7 @@ namespace DiskSnap
             // Part 1 is buffered whole, and later parts are numbered from 2.
             first = new byte[FirstPart];
             partSize = PartSize(2);
-            S3Client.Log("S3: Hochladen in Teilen ab " + Util.Size(FirstPart) + " (bei sehr großen Images wachsend), bis zu " + maxParallel + " gleichzeitig.");
+            S3Client.Log("S3: Hochladen in Teilen ab " + Util.Size(FirstPart) + " (bei sehr großen Images wachsend), bis zu " + MaxParallel + " gleichzeitig.");
         }
 
         private static int FirstPart
@@ -163,7 +163,7 @@ namespace DiskSnap
             return (int)Math.Min(1L << 30, (long)FirstPart << Math.Min(6, Math.Max(0, part - 2) / 1000));
         }
 
-        private static int maxParallel
+        private static int MaxParallel
         {
             get
             {
@@ -287,12 +287,12 @@ namespace DiskSnap
             // Warten, bis ein Platz für einen weiteren gleichzeitigen Teil frei ist:
             while (true)
             {
-                // At most maxParallel uploads run at once, so buffered memory stays near FirstPart
+                // At most MaxParallel uploads run at once, so buffered memory stays near FirstPart
                 // plus that many parts plus the one being filled.
                 lock (running)
                 {
                     running.RemoveAll(t => t.IsCompleted);
-                    if (running.Count < maxParallel)
+                    if (running.Count < MaxParallel)
                     {
                         break;
                     }

@@ -234,9 +234,9 @@ internal static class Web
                         break;
 
                     case "zeitplan/aktiv":
-                        var aktB = Body(req);
-                        bool on = B(aktB, "aktiv");
-                        Dienst.UpdateJob(S(aktB, "id"), x => x.Enabled = on);
+                        var aktivBody = Body(req);
+                        bool on = B(aktivBody, "aktiv");
+                        Dienst.UpdateJob(S(aktivBody, "id"), x => x.Enabled = on);
                         Send(ctx, new { ok = true });
                         break;
 
@@ -261,13 +261,13 @@ internal static class Web
                         break;
 
                     case "speicherort/loeschen":
-                        string delTg = S(Body(req), "id");
+                        string delTargetId = S(Body(req), "id");
                         // A storage location used by any schedule cannot be deleted. The exception
                         // ends in 400.
                         foreach (var job in Dienst.Jobs())
-                            if (job.TargetId == delTg) throw new InvalidOperationException("Der Speicherort wird vom Zeitplan „" + job.Name + "“ benutzt.");
+                            if (job.TargetId == delTargetId) throw new InvalidOperationException("Der Speicherort wird vom Zeitplan „" + job.Name + "“ benutzt.");
                         var kept = TargetStore.Load();
-                        kept.RemoveAll(t => t.Id == delTg);
+                        kept.RemoveAll(t => t.Id == delTargetId);
                         TargetStore.Save(kept);
                         Send(ctx, new { ok = true });
                         break;
@@ -363,7 +363,7 @@ internal static class Web
                         string keep = Token(req)!;
                         // The keys are copied first, because the dictionary cannot be changed
                         // while it is being enumerated.
-                        lock (sessions) foreach (string tok2 in new List<string>(sessions.Keys)) if (tok2 != keep) sessions.Remove(tok2);
+                        lock (sessions) foreach (string session in new List<string>(sessions.Keys)) if (session != keep) sessions.Remove(session);
                         Send(ctx, new { ok = true });
                         break;
 
@@ -684,7 +684,7 @@ internal static class Web
         var h = view.Image.Header;
         var vols = new List<object>();
         for (int i = 0; i < view.Volumes.Count; i++)
-            vols.Add(new { nummer = i, name = view.Volumes[i].Label, typ = view.Volumes[i].Fs == "Dateisicherung" ? "Dateisicherung" : view.Volumes[i].Fs, gesperrt = view.Volumes[i].Locked != null });
+            vols.Add(new { nummer = i, name = view.Volumes[i].Label, typ = view.Volumes[i].Fs, gesperrt = view.Volumes[i].Locked != null });
         // Restoring to the original place is only offered for file backups whose sources are
         // absolute paths.
         return new { ansicht = view.Id, title, volumes = vols, datei = h.IsFileBackup, quellen = h.FileSources, computer = h.MetaValue("computer"), erstellt = T(h.Created), zurueck = h.IsFileBackup && h.FileSources.StartsWith("/") };
