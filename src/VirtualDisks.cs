@@ -103,13 +103,13 @@ static class VirtualDisks
                         if (ebr[510] != 0x55 || ebr[511] != 0xAA) break;
                         if (ebr[450] != 0)
                         {
-                            int o1 = ebr[450];
+                            int logicalType = ebr[450];
                             var lp = new PartitionInfo
                             {
                                 Number = d.Partitions.Count + 1,
                                 Offset = cur + (long)BitConverter.ToUInt32(ebr, 454) * sec,
                                 Length = (long)BitConverter.ToUInt32(ebr, 458) * sec,
-                                TypeName = "Typ 0x" + o1.ToString("X2")
+                                TypeName = "Typ 0x" + logicalType.ToString("X2")
                             };
                             d.Partitions.Add(lp);
                         }
