@@ -290,13 +290,13 @@ internal class XfsVolume : IFileSystem
     void ParseDataBlock(byte[] b, List<FsEntry> list)
     {
         string magic = Encoding.ASCII.GetString(b, 0, 4);
-        bool cRc = magic == "XDB3" || magic == "XD2B";
-        if (!cRc && magic != "XDD3" && magic != "XD2D") return;
+        bool hasTail = magic == "XDB3" || magic == "XD2B";
+        if (!hasTail && magic != "XDD3" && magic != "XD2D") return;
         int hdr = V5 ? 64 : 16, end = b.Length;
-        if (cRc)
+        if (hasTail)
         {
-            uint bc = BE.U32(b, b.Length - 8);
-            end = b.Length - 8 - (int)bc * 8;
+            uint leafCount = BE.U32(b, b.Length - 8);
+            end = b.Length - 8 - (int)leafCount * 8;
         }
         int p = hdr;
         while (p + 8 <= end)
